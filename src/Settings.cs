@@ -1,0 +1,15 @@
+namespace Torritix.Pla.P1.MessageClient
+{
+    class Settings
+    {
+        internal static string PlatinumFolderPath = "PlatinumFolderPath";
+        internal static string BatchSendInterval = "BatchSendIntervalInSeconds";
+        internal static string ProfileRefereshInterval = "ProfileRefereshIntervalInSeconds";
+        internal static string ProfileExpiration = "ProfileExpirationInSeconds";
+        internal static string BatchSize = "BatchSize";
+        internal static string BatchSendRetryCount = "BatchSendRetryCount";
+        internal static string SendThreshold = "SendThresholdInSeconds";
+        internal static string DelayedStart = "DelayedStartInSeconds";
+        internal static string MaxStoredMessages = "MaxStoredMessages";
+    }
+}
