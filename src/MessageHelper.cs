@@ -164,9 +164,16 @@ namespace Torritix.Pla.P1.MessageClient
                 catch(Exception ex)
                 {
                     Trace.TraceError("{0}", ex.ToString());
-                    if (typeof(WebException) == ex.GetBaseException().GetType() || (null != ex.InnerException && typeof(WebException) == ex.InnerException.GetBaseException().GetType()))
+                    // The WebException may stand anywhere in the chain: a failed connect holds a SocketException.
+                    Exception inner = ex;
+                    while (null != inner.InnerException && !(inner is WebException))
                     {
-                        WebException wex = typeof(WebException) == ex.GetBaseException().GetType() ? (WebException)ex.GetBaseException() : (WebException)ex.GetBaseException().InnerException;
+                        inner = inner.InnerException;
+                    }
+
+                    if (inner is WebException)
+                    {
+                        WebException wex = (WebException)inner;
 
                         if (null != wex?.Response && (HttpStatusCode.ProxyAuthenticationRequired == ((HttpWebResponse)wex.Response).StatusCode || WebExceptionStatus.ProxyNameResolutionFailure == wex.Status) || WebExceptionStatus.NameResolutionFailure == wex.Status || WebExceptionStatus.ConnectFailure == wex.Status)
                         {
