@@ -113,7 +113,7 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
