@@ -156,7 +156,6 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             using (var h = new Harness(false))
             {
                 QueueMessageClient first = h.Connect();
-                first.ScheduleStart();
                 first.Dispose();
 
                 MessageClientConfiguration second = h.Configuration();

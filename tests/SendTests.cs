@@ -177,7 +177,7 @@ namespace Torritix.Pla.P1.MessageClient.Tests
         }
 
         [Fact]
-        public void EndpointIsFetchedOnceKeptEncryptedAndReused()
+        public void EndpointIsKeptEncryptedAndReusedUntilItExpires()
         {
             using (var h = new Harness())
             {
@@ -192,7 +192,15 @@ namespace Torritix.Pla.P1.MessageClient.Tests
                 h.Connect().Heartbeat();
                 Assert.Equal(saved, File.ReadAllBytes(file));
                 Assert.Equal(FileHelper.GetEndPointInfoFromFile(file).Token, h.Client.EventHubInfo.Token);
-                Assert.Equal(2, h.Received().Count);
+
+                // Once it has expired, a new one is fetched and saved.
+                var expired = FileHelper.GetEndPointInfoFromFile(file);
+                expired.ExpiresUtc = DateTime.UtcNow.AddMinutes(-1);
+                FileHelper.SaveEndPointDataFile(file, expired);
+                h.Client.Clear();
+                h.Connect().Heartbeat();
+                Assert.NotEqual(expired.Token, FileHelper.GetEndPointInfoFromFile(file).Token);
+                Assert.Equal(3, h.Received().Count);
             }
         }
 
