@@ -710,6 +710,9 @@ namespace Torritix.Pla.P1.MessageClient
                                 step = "Mark sent files for cleanup";
                                 FileHelper.DeleteFiles(folderPath, filesUsedForJsonBuild);
                                 FileHelper.DeleteEmptyFolders(folderPath);
+
+                                // Empty the Json list, so a later fallback sends only its own batch
+                                batchJsonList.Clear();
                             }
                             catch (Exception)
                             {

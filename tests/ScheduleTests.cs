@@ -59,11 +59,13 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             {
                 QueueThree(h);
                 h.StartServer();
-                h.Server.RefuseBatches = true;
+
+                // The first batch of two goes through; the second is refused and sent over HTTP.
+                h.Server.BatchesToAccept = 1;
                 h.Client.ScheduleStart();
 
                 AssertSentFromDisk(h);
-                Assert.Equal(0, h.Server.BatchesReceived);
+                Assert.Equal(1, h.Server.BatchesReceived);
             }
         }
 

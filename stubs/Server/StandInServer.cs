@@ -40,8 +40,8 @@ namespace Stubs.Server
         /// <summary>Batch posts answered so far.</summary>
         public int BatchesReceived { get; private set; }
 
-        /// <summary>When set, batch posts are answered 503 while single messages are still taken.</summary>
-        public bool RefuseBatches { get; set; }
+        /// <summary>Batch posts past this many are answered 503, while single messages are still taken.</summary>
+        public int BatchesToAccept { get; set; } = int.MaxValue;
 
         public void Start()
         {
@@ -119,7 +119,7 @@ namespace Stubs.Server
 
                 // A batch is a list of {"Body": ...}; anything else is a single message.
                 bool isBatch = (request.ContentType ?? string.Empty).StartsWith("application/vnd.microsoft.servicebus.json");
-                if (isBatch && RefuseBatches)
+                if (isBatch && BatchesReceived >= BatchesToAccept)
                 {
                     context.Response.StatusCode = 503;
                     return;
