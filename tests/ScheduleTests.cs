@@ -118,10 +118,15 @@ namespace Torritix.Pla.P1.MessageClient.Tests
         {
             using (var h = new Harness(false, "DelayedStartInSeconds=1", "SendThresholdInSeconds=0", "BatchSendIntervalInSeconds=1"))
             {
+                // Queued after the first run, the event goes out with a later one.
                 h.Connect().ScheduleStart();
                 Thread.Sleep(2000);
-                h.Client.ScheduleStop();
+                h.Client.LogEvent("Interval");
+                h.StartServer();
+                Harness.WaitFor(() => h.Queued().Count == 0);
 
+                h.Client.ScheduleStop();
+                h.Server.Dispose();
                 h.Client.LogEvent("Late");
                 h.StartServer();
                 Thread.Sleep(3000);
@@ -129,7 +134,7 @@ namespace Torritix.Pla.P1.MessageClient.Tests
 
                 h.Client.ScheduleStart();
                 Harness.WaitFor(() => h.Queued().Count == 0);
-                Assert.Equal("Late", (string)Assert.Single(h.Received())["ET"]);
+                Assert.Equal(new[] { "Interval", "Late" }, h.Received().Select(m => (string)m["ET"]));
             }
         }
 
