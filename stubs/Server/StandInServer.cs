@@ -125,13 +125,13 @@ namespace Stubs.Server
                     return;
                 }
 
-                IEnumerable<string> messages = isBatch ? JArray.Parse(body).Select(item => (string)item["Body"]) : new[] { body };
+                List<string> messages = isBatch ? JArray.Parse(body).Select(item => (string)item["Body"]).ToList() : new List<string> { body };
 
                 lock (_writeLock)
                 {
                     File.AppendAllLines(_outFile, messages.Select(m => m.Replace("\r", " ").Replace("\n", " ")));
                     BatchesReceived += isBatch ? 1 : 0;
-                    Console.WriteLine("received {0} message(s){1}", messages.Count(), isBatch ? " in a batch" : string.Empty);
+                    Console.WriteLine("received {0} message(s){1}", messages.Count, isBatch ? " in a batch" : string.Empty);
                 }
 
                 context.Response.StatusCode = 201;
