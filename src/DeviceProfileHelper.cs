@@ -142,10 +142,12 @@ namespace Torritix.Pla.P1.MessageClient
         {
             try
             {
-                RegistryKey reg = GetKeyFromKeyName(key, RegistryView.Registry64, false) ?? (GetKeyFromKeyName(key, RegistryView.Registry32, false));
-                if (reg != null)
+                using (RegistryKey reg = GetKeyFromKeyName(key, RegistryView.Registry64, false) ?? (GetKeyFromKeyName(key, RegistryView.Registry32, false)))
                 {
-                    return reg.GetValue(valueName);
+                    if (reg != null)
+                    {
+                        return reg.GetValue(valueName);
+                    }
                 }
             }
             catch (Exception ex)
@@ -176,6 +178,7 @@ namespace Torritix.Pla.P1.MessageClient
                     IntPtr ptr = Marshal.AllocHGlobal(size);
                     Marshal.Copy(pageSetupObj, 0, ptr, size);
                     st = (SYSTEMTIME)Marshal.PtrToStructure(ptr, st.GetType());
+                    Marshal.FreeHGlobal(ptr);
                     DateTime dt = new DateTime(st.Year, st.Month, st.Day, st.Hour, st.Minute, st.Second, st.Milliseconds);
                     claimDate = dt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.fff");
                 }

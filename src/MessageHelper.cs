@@ -345,7 +345,7 @@ namespace Torritix.Pla.P1.MessageClient
         private static bool ValidateProxy(ProxySettings proxy)
         {
             // Enable the proxy setting only if all the values are valid
-            return !(string.IsNullOrEmpty(proxy?.ProxyUri.ToString()) && string.IsNullOrEmpty(proxy.Username) && string.IsNullOrEmpty(proxy.Password) && (proxy?.ProxyUri.Port > 0));
+            return !string.IsNullOrEmpty(proxy?.ProxyUri?.ToString()) && !string.IsNullOrEmpty(proxy.Username) && !string.IsNullOrEmpty(proxy.Password) && proxy.ProxyUri.Port > 0;
         }
 
         internal static void QueueEvent(string eventJson, string apiKey, string path)
@@ -368,7 +368,7 @@ namespace Torritix.Pla.P1.MessageClient
                 DateTime utcNow = DateTime.UtcNow;
 
                 step = "Build file name and folder path";
-                string remoteFilePath = messageRootPath + Path.DirectorySeparatorChar + utcNow.Date.ToString(FileHelper.Date_Folder_Format) + System.IO.Path.DirectorySeparatorChar + utcNow.ToString("hhmm") + eventUuid + Text_File_Extention;
+                string remoteFilePath = messageRootPath + Path.DirectorySeparatorChar + utcNow.Date.ToString(FileHelper.Date_Folder_Format) + System.IO.Path.DirectorySeparatorChar + utcNow.ToString("HHmm") + eventUuid + Text_File_Extention;
 
                 #endregion Get remote file path
 
@@ -701,7 +701,8 @@ namespace Torritix.Pla.P1.MessageClient
 
                                     validEndpoint = endPointInfo;
 
-                                    // Get the client
+                                    // Close the old client and get a new one
+                                    eventHubClient.Close();
                                     eventHubClient = GetEventHubSender(validEndpoint);
                                 }
 
@@ -742,7 +743,10 @@ namespace Torritix.Pla.P1.MessageClient
 
                                             validEndpoint = endPointInfo;
 
-                                            // Remake the client
+                                            // Remake the endpoint uri and the client
+                                            accessUrl = string.Format(validEndpoint.NamespaceUrl.Replace("sb:", "https:"));
+                                            accessUrl += string.Format("{0}/publishers/{1}/messages", validEndpoint.EventHubName, validEndpoint.Publisher);
+                                            httpClient.Dispose();
                                             httpClient = MakeEventHubClient(accessUrl, validEndpoint, configuration.UserProxy);
                                         }
 
@@ -769,7 +773,8 @@ namespace Torritix.Pla.P1.MessageClient
                                 {
                                     Trace.TraceError("Sending to eventhub failed", ex);
 
-                                    // dereference the client
+                                    // close and dereference the client
+                                    eventHubClient?.Close();
                                     eventHubClient = null;
                                     endPointInfo = null;
 
@@ -778,6 +783,10 @@ namespace Torritix.Pla.P1.MessageClient
 
                                     // Increase the error count
                                     errorCount++;
+                                }
+                                finally
+                                {
+                                    httpClient.Dispose();
                                 }
                             }
                         }
@@ -797,6 +806,8 @@ namespace Torritix.Pla.P1.MessageClient
 
                         // Continue while messages are available to send and the retry count is not exceeded
                     } while (FileHelper.IsMessagesAvailableToSend(folderPath, SettingHelper.GetSendThresholdInSeconds()) && errorCount <= SettingHelper.GetBatchSendRetryCount());
+
+                    eventHubClient?.Close();
                 }
             }
             catch (ProxySettingException pex)
@@ -829,18 +840,20 @@ namespace Torritix.Pla.P1.MessageClient
             {
                 if (Encoding.UTF8.GetByteCount(messageData) < 256000)
                 {
-                    HttpClient httpClient = MakeEventHubClient(accessUrl, endpoint, configuration.UserProxy);
-                    HttpContent httpContent = new StringContent(messageData);
-
-                    Trace.TraceInformation("Sending message: {0}", DateTime.UtcNow);
-
-                    HttpResponseMessage httpResponseMessage = httpClient.PostAsync(accessUrl, httpContent).Result;
-                    if (false == httpResponseMessage.IsSuccessStatusCode)
+                    using (HttpClient httpClient = MakeEventHubClient(accessUrl, endpoint, configuration.UserProxy))
                     {
-                        string message = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                        Trace.TraceError("{0} ({1}) {2}", (int)httpResponseMessage.StatusCode, httpResponseMessage.ReasonPhrase, message);
+                        HttpContent httpContent = new StringContent(messageData);
 
-                        isSent = false;
+                        Trace.TraceInformation("Sending message: {0}", DateTime.UtcNow);
+
+                        HttpResponseMessage httpResponseMessage = httpClient.PostAsync(accessUrl, httpContent).Result;
+                        if (false == httpResponseMessage.IsSuccessStatusCode)
+                        {
+                            string message = httpResponseMessage.Content.ReadAsStringAsync().Result;
+                            Trace.TraceError("{0} ({1}) {2}", (int)httpResponseMessage.StatusCode, httpResponseMessage.ReasonPhrase, message);
+
+                            isSent = false;
+                        }
                     }
                 }
                 else
@@ -1024,6 +1037,10 @@ namespace Torritix.Pla.P1.MessageClient
                 try
                 {
                     validation = Utility.ValidateJson(message);
+                    if (false == validation)
+                    {
+                        break;
+                    }
                 }
                 catch (JsonException)
                 {

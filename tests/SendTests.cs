@@ -252,6 +252,23 @@ namespace Torritix.Pla.P1.MessageClient.Tests
                 Assert.Single(h.Queued());
             }
         }
+
+        [Fact]
+        public void IncompleteProxySettingsAreNotUsed()
+        {
+            using (var h = new Harness())
+            {
+                // No proxy address, then an address (a closed port) without credentials.
+                var configuration = h.Configuration();
+                configuration.UserProxy = new ProxySettings { Username = "user", Password = "pass" };
+                h.Connect(configuration).Heartbeat();
+                configuration.UserProxy = new ProxySettings { ProxyUri = new Uri("http://127.0.0.1:" + Harness.FreePort()) };
+                h.Client.Heartbeat();
+
+                Assert.Equal(2, h.Received().Count);
+                Assert.Empty(h.Queued());
+            }
+        }
     
         /// <summary>A proxy on a closed port that also bypasses nothing on this machine.</summary>
         private sealed class ClosedProxy : IWebProxy

@@ -51,6 +51,7 @@ namespace Microsoft.ServiceBus.Messaging
     {
         private readonly string _address;
         private readonly string _token;
+        private bool _closed;
 
         private EventHubSender(string address, string token)
         {
@@ -75,6 +76,11 @@ namespace Microsoft.ServiceBus.Messaging
         /// </summary>
         public void SendBatch(IEnumerable<EventData> eventDataList)
         {
+            if (_closed)
+            {
+                throw new ObjectDisposedException(nameof(EventHubSender));
+            }
+
             string body = JsonConvert.SerializeObject(eventDataList.Select(e => new { Body = e.BodyText }));
             using (var client = new WebClient())
             {
@@ -83,6 +89,14 @@ namespace Microsoft.ServiceBus.Messaging
                 client.Encoding = Encoding.UTF8;
                 client.UploadString(_address, "POST", body);
             }
+        }
+
+        /// <summary>
+        /// Closes the sender; a closed sender sends nothing more.
+        /// </summary>
+        public void Close()
+        {
+            _closed = true;
         }
     }
 }
