@@ -202,7 +202,7 @@ namespace Torritix.Pla.P1.MessageClient
 				Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs ea = new Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs(fpe);
 				// The handler is raised asynchronously so the timer thread does not wait on
 				// subscriber code.
-				ExceptionEvent?.BeginInvoke(this, ea, null, null);
+				Task.Run(() => ExceptionEvent?.Invoke(this, ea));
 			}
 			catch (Exception ex)
 			{
@@ -212,6 +212,7 @@ namespace Torritix.Pla.P1.MessageClient
 
 		public void ScheduleStop()
 		{
+			_startTimer?.Dispose();
 			_startTimer = null;
 			_sendJobKey = null;
 			_scheduler?.Shutdown();
@@ -717,13 +718,13 @@ namespace Torritix.Pla.P1.MessageClient
 				Trace.TraceError("Send Event:{0}|{1}", workingItem, fpe);
 
 				Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs ea = new Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs(fpe);
-				ExceptionEvent?.BeginInvoke(this, ea, null, null);
+				Task.Run(() => ExceptionEvent?.Invoke(this, ea));
 			}
 			catch (Torritix.Pla.P1.MessageClient.Exceptions.ProxySettingException pse)
 			{
 				Trace.TraceError("Send Event:{0}|{1}", workingItem, pse);
 				Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs ea = new Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs(pse);
-				ExceptionEvent?.BeginInvoke(this, ea, null, null);
+				Task.Run(() => ExceptionEvent?.Invoke(this, ea));
 
 				isSuccess = false;
 			}
@@ -808,11 +809,11 @@ namespace Torritix.Pla.P1.MessageClient
 		{
 			// One slot for the tag plus a key and value slot per pair. For 2 pairs that is 5: tag,
 			// key1, value1, key2, value2.
-			string[] dataToValidate = new string[(eventValue.Count * 2) + 1];
+			string[] dataToValidate = new string[((eventValue?.Count ?? 0) * 2) + 1];
 			dataToValidate[0] = eventTag;
 			int arrayIndex = 1;
 
-			foreach (var item in eventValue)
+			foreach (var item in eventValue ?? Enumerable.Empty<KeyValuePair<string, string>>())
 			{
 				string processedValue = string.Empty;
 
@@ -852,7 +853,7 @@ namespace Torritix.Pla.P1.MessageClient
 
 		private void ExceptionReached(object sender, Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs e)
 		{
-			ExceptionEvent?.BeginInvoke(sender, e, null, null);
+			Task.Run(() => ExceptionEvent?.Invoke(sender, e));
 		}
 
 		#region DDV Methods

@@ -243,11 +243,15 @@ namespace Torritix.Pla.P1.MessageClient.Tests
                 var configuration = h.Configuration();
                 var proxy = new ClosedProxy();
                 configuration.UserProxy = new ProxySettings { Proxy = proxy };
-                h.Connect(configuration).Heartbeat();
+                h.Connect(configuration);
 
-                Harness.WaitFor(() => h.Exceptions.Count > 0);
+                // A second handler hears the fault too.
+                h.Client.ExceptionEvent += (sender, e) => { lock (h.Exceptions) h.Exceptions.Add(e.ExceptionDetails); };
+                h.Client.Heartbeat();
+
+                Harness.WaitFor(() => h.Exceptions.Count > 1);
                 Assert.Contains(new Uri(configuration.WebSvcEndPoint + "api/v2/GetEndpointInfo"), proxy.Asked);
-                Assert.IsType<ProxySettingException>(h.Exceptions[0]);
+                Assert.All(h.Exceptions, e => Assert.IsType<ProxySettingException>(e));
                 Assert.Empty(h.Received());
                 Assert.Single(h.Queued());
             }
