@@ -182,12 +182,12 @@ namespace Torritix.Pla.P1.MessageClient
 					// The listener is attached before the jobs are scheduled and started, so the
 					// first StartNow runs already report exceptions and profile or endpoint
 					// reloads.
-					JobListener ectj = new JobListener();
-					ectj.Exception_Reached += ExceptionReached;
-					ectj.Reload_Profile += LoadProfiles;
-					ectj.Reload_Endpoint += LoadEndPointInfo;
+					JobListener jobListener = new JobListener();
+					jobListener.Exception_Reached += ExceptionReached;
+					jobListener.Reload_Profile += LoadProfiles;
+					jobListener.Reload_Endpoint += LoadEndPointInfo;
 
-					_scheduler.ListenerManager.AddJobListener(ectj, GroupMatcher<JobKey>.AnyGroup());
+					_scheduler.ListenerManager.AddJobListener(jobListener, GroupMatcher<JobKey>.AnyGroup());
 
 					_scheduler.ScheduleJob(job, trigger);
 					_scheduler.ScheduleJob(jobProfile, profileTrigger);
@@ -467,7 +467,6 @@ namespace Torritix.Pla.P1.MessageClient
 			}
 
 			string workingItem = string.Empty;
-			string eventJson = string.Empty;
 			try
 			{
 				workingItem = "Get Event profile";
@@ -491,7 +490,6 @@ namespace Torritix.Pla.P1.MessageClient
 			}
 
 			string workingItem = string.Empty;
-			string eventJson = string.Empty;
 			try
 			{
 				workingItem = "Get Generic event profile";
@@ -515,7 +513,6 @@ namespace Torritix.Pla.P1.MessageClient
 			}
 
 			string workingItem = string.Empty;
-			string eventJson = string.Empty;
 			try
 			{
 				workingItem = "Get Generic event profile";
@@ -550,7 +547,6 @@ namespace Torritix.Pla.P1.MessageClient
 			}
 
 			string workingItem = string.Empty;
-			string eventJson = string.Empty;
 			try
 			{
 				workingItem = "Get Generic event profile";
@@ -858,7 +854,7 @@ namespace Torritix.Pla.P1.MessageClient
 
 		#region DDV Methods
 
-		private static string BuildHardwarePredefinedEvent(HardwareEventType eventType, byte[] eventDataCompresseBytes)
+		private static string BuildHardwarePredefinedEvent(HardwareEventType eventType, byte[] eventDataCompressedBytes)
 		{
 			if (eventType != HardwareEventType.DdvAlert && eventType != HardwareEventType.DdvSummaryDaily)
 			{
@@ -866,11 +862,10 @@ namespace Torritix.Pla.P1.MessageClient
 			}
 
 			string workingItem = string.Empty;
-			string eventJson = string.Empty;
 			try
 			{
 				workingItem = "Get Event profile";
-				HardwareDdvEvent e = new HardwareDdvEvent(eventType, eventDataCompresseBytes);
+				HardwareDdvEvent e = new HardwareDdvEvent(eventType, eventDataCompressedBytes);
 
 				workingItem = "Get the event JSON";
 				return e.GetEventJson();
@@ -893,7 +888,7 @@ namespace Torritix.Pla.P1.MessageClient
 		}
 		private byte[] GetCompressedXmlContent(string filePath)
 		{
-			return Torritix.Pla.P1.MessageClient.MessageHelper.CompressXmlFile(filePath);
+			return MessageHelper.CompressXmlFile(filePath);
 		}
 		/// <summary>
 		///  This method has an underlying call to compress the xml content and queue the created event extracted from input file path.
