@@ -74,7 +74,7 @@ namespace Torritix.Pla.P1.MessageClient
             eventHubClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", endpoint.Token);
 
             // Json format Header
-            (eventHubClient.DefaultRequestHeaders.Accept).Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            eventHubClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             return eventHubClient;
         }
@@ -150,15 +150,15 @@ namespace Torritix.Pla.P1.MessageClient
             {
                 try
                 {
-                    HttpResponseMessage examResponse = endPointClient.PostAsJsonAsync(requestUri, endPointRequest).Result;
-                    payload = examResponse.Content.ReadAsStringAsync().Result;
+                    HttpResponseMessage response = endPointClient.PostAsJsonAsync(requestUri, endPointRequest).Result;
+                    payload = response.Content.ReadAsStringAsync().Result;
 
-                    if (false == examResponse.IsSuccessStatusCode)
+                    if (false == response.IsSuccessStatusCode)
                     {
-                        payload = examResponse.Content.ReadAsStringAsync().Result;
+                        payload = response.Content.ReadAsStringAsync().Result;
 
-                        Trace.TraceError("{0} ({1}) {2}", (int)examResponse.StatusCode, examResponse.ReasonPhrase, payload);
-                        throw new WebException(examResponse.ReasonPhrase, WebExceptionStatus.ReceiveFailure);
+                        Trace.TraceError("{0} ({1}) {2}", (int)response.StatusCode, response.ReasonPhrase, payload);
+                        throw new WebException(response.ReasonPhrase, WebExceptionStatus.ReceiveFailure);
                     }
                 }
                 catch(Exception ex)
@@ -240,8 +240,6 @@ namespace Torritix.Pla.P1.MessageClient
 
         internal static Guid GetDeviceApplicationId(string apiKey, string folderPath)
         {
-            Guid deviceApplicationId = Guid.Empty;
-
             // Get the path
             string path = SettingHelper.GetFolderPath(folderPath);
 
@@ -718,7 +716,7 @@ namespace Torritix.Pla.P1.MessageClient
                             catch (Exception)
                             {
                                 // Create the endpoint uri
-                                string accessUrl = string.Format(validEndpoint.NamespaceUrl.Replace("sb:","https:"));
+                                string accessUrl = validEndpoint.NamespaceUrl.Replace("sb:","https:");
                                 accessUrl += string.Format("{0}/publishers/{1}/messages", validEndpoint.EventHubName, validEndpoint.Publisher);
 
                                 // Update the last familiar endpoint
@@ -744,7 +742,7 @@ namespace Torritix.Pla.P1.MessageClient
                                             validEndpoint = endPointInfo;
 
                                             // Remake the endpoint uri and the client
-                                            accessUrl = string.Format(validEndpoint.NamespaceUrl.Replace("sb:", "https:"));
+                                            accessUrl = validEndpoint.NamespaceUrl.Replace("sb:", "https:");
                                             accessUrl += string.Format("{0}/publishers/{1}/messages", validEndpoint.EventHubName, validEndpoint.Publisher);
                                             httpClient.Dispose();
                                             httpClient = MakeEventHubClient(accessUrl, validEndpoint, configuration.UserProxy);
@@ -753,8 +751,8 @@ namespace Torritix.Pla.P1.MessageClient
                                         HttpResponseMessage httpResponseMessage = httpClient.PostAsync(accessUrl, httpContent).Result;
                                         if (false == httpResponseMessage.IsSuccessStatusCode)
                                         {
-                                            string message1 = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                                            Trace.TraceError("{0} ({1}) {2}", (int)httpResponseMessage.StatusCode, httpResponseMessage.ReasonPhrase, message1);
+                                            string responseContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
+                                            Trace.TraceError("{0} ({1}) {2}", (int)httpResponseMessage.StatusCode, httpResponseMessage.ReasonPhrase, responseContent);
                                             throw new WebException(httpResponseMessage.ReasonPhrase, WebExceptionStatus.ReceiveFailure);
                                         }
 
@@ -833,7 +831,7 @@ namespace Torritix.Pla.P1.MessageClient
 
             bool isSent = true;
 
-            accessUrl = string.Format(endpoint.NamespaceUrl.Replace("sb:","https:"));
+            accessUrl = endpoint.NamespaceUrl.Replace("sb:","https:");
             accessUrl += string.Format("{0}/publishers/{1}/messages", endpoint.EventHubName, endpoint.Publisher);
 
             try
@@ -981,9 +979,9 @@ namespace Torritix.Pla.P1.MessageClient
 
                     if (null != profileSetting)
                     {
-                        DateTime serSHAProfileTimeUtc = DateTime.Parse(profileSetting.lastSavedDateTime);
+                        DateTime profileSavedTimeUtc = DateTime.Parse(profileSetting.lastSavedDateTime);
 
-                        if ((DateTime.UtcNow - serSHAProfileTimeUtc).TotalSeconds > SettingHelper.GetProfileRefreshThresholdInSeconds())
+                        if ((DateTime.UtcNow - profileSavedTimeUtc).TotalSeconds > SettingHelper.GetProfileRefreshThresholdInSeconds())
                         {
                             BuildAndSaveProfile(settingsFilePath);
                         }
