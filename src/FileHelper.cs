@@ -185,7 +185,7 @@ namespace Torritix.Pla.P1.MessageClient
             lock (_endPointInfoLock)
             {
                 FileInfo finfo = new FileInfo(filePath);
-                string encryptedContent = null;
+                string xmlContent = null;
                 if (!finfo.Exists)
                 {
                     Directory.CreateDirectory(finfo.Directory.FullName);
@@ -195,10 +195,10 @@ namespace Torritix.Pla.P1.MessageClient
                 using (var stringWriter = new CustomStringWriter())
                 {
                     xmlSerializer.Serialize(stringWriter, data);
-                    encryptedContent = stringWriter.ToString();
+                    xmlContent = stringWriter.ToString();
                 }
 
-                byte[] encryptedData = ProtectedData.Protect(Encoding.UTF8.GetBytes(encryptedContent), null, DataProtectionScope.LocalMachine);
+                byte[] encryptedData = ProtectedData.Protect(Encoding.UTF8.GetBytes(xmlContent), null, DataProtectionScope.LocalMachine);
                 File.WriteAllBytes(filePath, encryptedData);
             }
         }
@@ -363,7 +363,7 @@ namespace Torritix.Pla.P1.MessageClient
                 try
                 {
                     DateTime fileDate;
-                    if (DateTime.TryParseExact(directoryInfo.Name, "MMddyyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out fileDate))
+                    if (DateTime.TryParseExact(directoryInfo.Name, Date_Folder_Format, CultureInfo.InvariantCulture, DateTimeStyles.None, out fileDate))
                     {
                         TimeSpan span = DateTime.UtcNow.Date - fileDate.Date;
                         if (span >= new TimeSpan(24, 0, 0))
