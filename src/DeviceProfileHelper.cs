@@ -119,8 +119,8 @@ namespace Torritix.Pla.P1.MessageClient
 
             string subkey = keyName.Substring(idx + 1, keyName.Length - idx - 1);
 
-            KeyAccess access = (KeyAccess)((isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead)
-                                            | (view == RegistryView.Registry32 ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key));
+            KeyAccess access = (isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead)
+                                | (view == RegistryView.Registry32 ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key);
 
             IntPtr pHkey = IntPtr.Zero;
 
@@ -142,7 +142,7 @@ namespace Torritix.Pla.P1.MessageClient
         {
             try
             {
-                using (RegistryKey reg = GetKeyFromKeyName(key, RegistryView.Registry64, false) ?? (GetKeyFromKeyName(key, RegistryView.Registry32, false)))
+                using (RegistryKey reg = GetKeyFromKeyName(key, RegistryView.Registry64, false) ?? GetKeyFromKeyName(key, RegistryView.Registry32, false))
                 {
                     if (reg != null)
                     {
@@ -168,15 +168,15 @@ namespace Torritix.Pla.P1.MessageClient
 
             try
             {
-                byte[] pageSetupObj = (byte[])GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\OOBE\Stats", "EndTimeStamp");
+                byte[] endTimeStamp = (byte[])GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\OOBE\Stats", "EndTimeStamp");
                         
-                if (pageSetupObj != null)
+                if (endTimeStamp != null)
                 {
                 SYSTEMTIME st = new SYSTEMTIME();
                    
                     int size = Marshal.SizeOf(st);
                     IntPtr ptr = Marshal.AllocHGlobal(size);
-                    Marshal.Copy(pageSetupObj, 0, ptr, size);
+                    Marshal.Copy(endTimeStamp, 0, ptr, size);
                     st = (SYSTEMTIME)Marshal.PtrToStructure(ptr, st.GetType());
                     Marshal.FreeHGlobal(ptr);
                     DateTime dt = new DateTime(st.Year, st.Month, st.Day, st.Hour, st.Minute, st.Second, st.Milliseconds);
@@ -298,9 +298,9 @@ namespace Torritix.Pla.P1.MessageClient
                 {
                     using (ManagementObjectSearcher serviceTagSearch = new ManagementObjectSearcher(serviceTagQuery))
                     {
-                        foreach (ManagementObject strTag in serviceTagSearch.Get())
+                        foreach (ManagementObject item in serviceTagSearch.Get())
                         {
-                            deviceProfile.ServiceTag = (string)strTag["IdentifyingNumber"];
+                            deviceProfile.ServiceTag = (string)item["IdentifyingNumber"];
                         }
                     }
                 }
