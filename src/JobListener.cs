@@ -43,7 +43,7 @@ namespace Torritix.Pla.P1.MessageClient
             JobDataMap jobDataMap = context.JobDetail.JobDataMap;
             if(context.JobDetail.Key.Name == "sendMessages")
             {
-                Reload_Endpoint?.BeginInvoke(jobDataMap.GetString("setting-FolderPath"), null, null);
+                Reload_Endpoint?.BeginInvoke(jobDataMap.GetString(SendMessageJob.Key_Folder_Path), null, null);
             }
             if (jobException != null)
             {
@@ -57,7 +57,7 @@ namespace Torritix.Pla.P1.MessageClient
                 if(context.JobDetail.Key.Name == "refreshProfile")
                 {
                     // reload profiles after refresh profile job
-                    Reload_Profile?.BeginInvoke(jobDataMap.GetString("setting-FolderPath"),null,null);
+                    Reload_Profile?.BeginInvoke(jobDataMap.GetString(DeviceProfileJob.Key_Folder_Path),null,null);
                     Trace.TraceInformation("In Memory device profile job Was Executed");
                 }
             }

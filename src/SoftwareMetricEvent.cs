@@ -22,7 +22,7 @@ namespace Torritix.Pla.P1.MessageClient
             get; set;
         }
 
-        internal SoftwareMetricEvent(string customEventTag, string eventValue, bool isEncryptionSupported = new Boolean())
+        internal SoftwareMetricEvent(string customEventTag, string eventValue, bool isEncryptionSupported = false)
             : base(customEventTag)
         {
             EventUniqueId = Guid.NewGuid();
