@@ -394,10 +394,10 @@ namespace Torritix.Pla.P1.MessageClient
 
             foreach (DirectoryInfo directory in dInfo.GetDirectories())
             {
-                DateTime parsTime;
-                if (DateTime.TryParseExact(directory.Name, Date_Folder_Format, null, DateTimeStyles.None, out parsTime))
+                DateTime fileDate;
+                if (DateTime.TryParseExact(directory.Name, Date_Folder_Format, null, DateTimeStyles.None, out fileDate))
                 {
-                    dates.Add(parsTime);
+                    dates.Add(fileDate);
                 }
             }
 
@@ -442,12 +442,12 @@ namespace Torritix.Pla.P1.MessageClient
             DirectoryInfo dInfo = new DirectoryInfo(folderPath);
             foreach (DirectoryInfo directory in dInfo.GetDirectories())
             {
-                DateTime parsTime;
-                if (DateTime.TryParseExact(directory.Name, Date_Folder_Format, null, DateTimeStyles.None, out parsTime))
+                DateTime fileDate;
+                if (DateTime.TryParseExact(directory.Name, Date_Folder_Format, null, DateTimeStyles.None, out fileDate))
                 {
-                    if ((DateTime.UtcNow - parsTime).TotalSeconds >= sendThresholdInSeconds)
+                    if ((DateTime.UtcNow - fileDate).TotalSeconds >= sendThresholdInSeconds)
                     {
-                        dates.Add(parsTime);
+                        dates.Add(fileDate);
                     }
                 }
             }
