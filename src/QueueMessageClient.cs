@@ -202,7 +202,7 @@ namespace Torritix.Pla.P1.MessageClient
 				Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs ea = new Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs(fpe);
 				// The handler is raised asynchronously so the timer thread does not wait on
 				// subscriber code.
-				Task.Run(() => ExceptionEvent?.Invoke(this, ea));
+				ExceptionReached(this, ea);
 			}
 			catch (Exception ex)
 			{
@@ -714,13 +714,13 @@ namespace Torritix.Pla.P1.MessageClient
 				Trace.TraceError("Send Event:{0}|{1}", workingItem, fpe);
 
 				Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs ea = new Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs(fpe);
-				Task.Run(() => ExceptionEvent?.Invoke(this, ea));
+				ExceptionReached(this, ea);
 			}
 			catch (Torritix.Pla.P1.MessageClient.Exceptions.ProxySettingException pse)
 			{
 				Trace.TraceError("Send Event:{0}|{1}", workingItem, pse);
 				Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs ea = new Torritix.Pla.P1.MessageClient.Exceptions.ExceptionReachedEventArgs(pse);
-				Task.Run(() => ExceptionEvent?.Invoke(this, ea));
+				ExceptionReached(this, ea);
 
 				isSuccess = false;
 			}
