@@ -80,6 +80,14 @@ namespace Torritix.Pla.P1.MessageClient
         }
 
         /// <summary>
+        /// The event hub's HTTPS address for the publisher's messages.
+        /// </summary>
+        private static string MakeEventHubAccessUrl(EndPointInfo endpoint)
+        {
+            return endpoint.NamespaceUrl.Replace("sb:", "https:") + string.Format("{0}/publishers/{1}/messages", endpoint.EventHubName, endpoint.Publisher);
+        }
+
+        /// <summary>
         /// Make HttpClient
         /// </summary>
         /// <param name="requestUri">Request URI</param>
@@ -716,8 +724,7 @@ namespace Torritix.Pla.P1.MessageClient
                             catch (Exception)
                             {
                                 // Create the endpoint uri
-                                string accessUrl = validEndpoint.NamespaceUrl.Replace("sb:","https:");
-                                accessUrl += string.Format("{0}/publishers/{1}/messages", validEndpoint.EventHubName, validEndpoint.Publisher);
+                                string accessUrl = MakeEventHubAccessUrl(validEndpoint);
 
                                 // Update the last familiar endpoint
                                 HttpClient httpClient = MakeEventHubClient(accessUrl, validEndpoint, configuration.UserProxy);
@@ -742,8 +749,7 @@ namespace Torritix.Pla.P1.MessageClient
                                             validEndpoint = endPointInfo;
 
                                             // Remake the endpoint uri and the client
-                                            accessUrl = validEndpoint.NamespaceUrl.Replace("sb:", "https:");
-                                            accessUrl += string.Format("{0}/publishers/{1}/messages", validEndpoint.EventHubName, validEndpoint.Publisher);
+                                            accessUrl = MakeEventHubAccessUrl(validEndpoint);
                                             httpClient.Dispose();
                                             httpClient = MakeEventHubClient(accessUrl, validEndpoint, configuration.UserProxy);
                                         }
@@ -831,8 +837,7 @@ namespace Torritix.Pla.P1.MessageClient
 
             bool isSent = true;
 
-            accessUrl = endpoint.NamespaceUrl.Replace("sb:","https:");
-            accessUrl += string.Format("{0}/publishers/{1}/messages", endpoint.EventHubName, endpoint.Publisher);
+            accessUrl = MakeEventHubAccessUrl(endpoint);
 
             try
             {
